@@ -82,6 +82,7 @@ public class Host
     /// <summary>Hammer is a tool, Sword a weapon, Hoe (or any other name) known only by its drop prefab's name.</summary>
     private void Equip(string what)
     {
+        // The drop prefab is an asset, not an object in the scene.
         ItemDrop.ItemData item = new ItemDrop.ItemData { m_dropPrefab = new GameObject(what) };
         item.m_shared.m_name = what;
         item.m_shared.m_itemType = what == "Hammer" ? ItemDrop.ItemData.ItemType.Tool

@@ -29,7 +29,21 @@ public class BuildCameraTests : IDisposable
         host.Frame("equip=none");
     }
 
-    private static ConfigEntry<T> Setting<T>(string name) => Host.PluginField<ConfigEntry<T>>(name);
+    /// <summary>Runs the frames with one setting changed, then puts it back.</summary>
+    private static void WithSetting<T>(string name, T value, Action frames)
+    {
+        ConfigEntry<T> setting = Host.PluginField<ConfigEntry<T>>(name);
+        T before = setting.Value;
+        setting.Value = value;
+        try
+        {
+            frames();
+        }
+        finally
+        {
+            setting.Value = before;
+        }
+    }
 
     [Fact]
     public void StartBindsTheNineSettingsAndAppliesThePatches()
@@ -94,15 +108,7 @@ public class BuildCameraTests : IDisposable
         host.Frame("mouse=10,0");
         Assert.Contains("facing (0.00, 20.00, 0.00)", host.Frame("mouse=0.04,0.04"));
         Assert.Contains("facing (340.00, 20.00, 0.00)", host.Frame("mouse=0,10"));
-        Setting<bool>("InvertMouseY").Value = true;
-        try
-        {
-            Assert.Contains("facing (0.00, 20.00, 0.00)", host.Frame("mouse=0,10"));
-        }
-        finally
-        {
-            Setting<bool>("InvertMouseY").Value = false;
-        }
+        WithSetting("InvertMouseY", true, () => Assert.Contains("facing (0.00, 20.00, 0.00)", host.Frame("mouse=0,10")));
     }
 
     [Fact]
@@ -119,15 +125,8 @@ public class BuildCameraTests : IDisposable
         host.Frame("B");
         Assert.Contains("light spot 1.50/40.00 at (0.00, 1.60, 0.25)", host.Frame("W"));
         Assert.Contains("light none", host.Frame("B"));
-        Setting<bool>("EnableCameraLight").Value = false;
-        try
-        {
-            Assert.Contains("light none", host.Frame("W B"));
-        }
-        finally
-        {
-            Setting<bool>("EnableCameraLight").Value = true;
-        }
+        host.Frame("");
+        WithSetting("EnableCameraLight", false, () => Assert.Matches("build camera on .*; light none", host.Frame("B")));
     }
 
     [Fact]
@@ -161,15 +160,7 @@ public class BuildCameraTests : IDisposable
     {
         host.Frame("B");
         Assert.Contains("demister at (0.00, 1.60, 0.25)", host.Frame("W"));
-        Setting<bool>("EnableDemisterCheck").Value = false;
-        try
-        {
-            Assert.Contains("demister at (0.00, 1.60, 0.25)", host.Frame("W"));
-        }
-        finally
-        {
-            Setting<bool>("EnableDemisterCheck").Value = true;
-        }
+        WithSetting("EnableDemisterCheck", false, () => Assert.Contains("demister at (0.00, 1.60, 0.25)", host.Frame("W")));
         host.player.m_statusEffects.Clear();
         Character other = new GameObject("Other").AddComponent<Character>();
         other.m_statusEffects.Add(new SE_Stats("SE_Demister", other));
