@@ -82,13 +82,18 @@ public class Host
     /// <summary>Hammer is a tool, Sword a weapon, Hoe (or any other name) known only by its drop prefab's name.</summary>
     private void Equip(string what)
     {
+        if (what == "none")
+        {
+            player.EquipRightHand(null);
+            return;
+        }
         // The drop prefab is an asset, not an object in the scene.
         ItemDrop.ItemData item = new ItemDrop.ItemData { m_dropPrefab = new GameObject(what) };
+        Object.Destroy(item.m_dropPrefab);
         item.m_shared.m_name = what;
         item.m_shared.m_itemType = what == "Hammer" ? ItemDrop.ItemData.ItemType.Tool
             : what == "Sword" ? ItemDrop.ItemData.ItemType.OneHandedWeapon : ItemDrop.ItemData.ItemType.Misc;
-        Object.Destroy(item.m_dropPrefab);
-        player.EquipRightHand(what == "none" ? null : item);
+        player.EquipRightHand(item);
     }
 
     private static void Drop(string[] nameAt)
