@@ -114,14 +114,15 @@ public class Host
         Transform camera = GameCamera.instance.transform;
         Light light = Object.FindObjectsByType<Light>(FindObjectsSortMode.None).FirstOrDefault();
         Inventory inventory = player.GetInventory();
+        string F2(float value) => value.ToString("F2", CultureInfo.InvariantCulture);
         return "frame " + ++frame + ": build camera " + (PluginField<bool>("CameraActive") ? "on" : "off")
             + " at " + PluginField<Vector3>("CameraPosition") + " facing " + PluginField<Quaternion>("CameraRotation").eulerAngles
             + "; game camera at " + camera.position + " facing " + camera.rotation.eulerAngles
             + "; player at " + player.transform.position + ", eye local " + player.m_eye.transform.localPosition
-            + "; light " + (light == null ? "none" : light.type.ToString().ToLowerInvariant() + " " + light.intensity.ToString("F2", CultureInfo.InvariantCulture)
-                + "/" + light.range.ToString("F2", CultureInfo.InvariantCulture) + " at " + light.transform.position)
+            + "; light " + (light == null ? "none" : light.type.ToString().ToLowerInvariant() + " " + F2(light.intensity)
+                + "/" + F2(light.range) + " at " + light.transform.position)
             + "; placement from " + player.m_placementFrom + " toward " + player.m_placementToward
-            + " reach " + player.m_placementReach.ToString("F2", CultureInfo.InvariantCulture)
+            + " reach " + F2(player.m_placementReach)
             + "; loading around " + ZNetScene.instance.m_loadCenter
             + "; demister at " + GameObject.Find("Demister(Clone)").transform.position
             + "; inventory " + inventory.m_items.Count + "/" + inventory.m_slots + ": " + string.Join(", ", inventory.m_items.Select(i => i.m_shared.m_name));
