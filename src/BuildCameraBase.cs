@@ -97,8 +97,8 @@ namespace MyValheimBuildCamera
                 return;
             }
 
-            // Handle explicit toggle hotkey
-            if (isHoldingHammerOrHoe && Input.GetKeyDown(ToggleKey.Value))
+            // Handle explicit toggle hotkey; a key typed while chat or the console has focus does not toggle
+            if (isHoldingHammerOrHoe && !(Chat.instance != null && Chat.instance.HasFocus()) && !Console.IsVisible() && Input.GetKeyDown(ToggleKey.Value))
             {
                 CameraActive = !CameraActive;
                 if (CameraActive)
@@ -228,9 +228,11 @@ namespace MyValheimBuildCamera
             if (Mathf.Abs(mouseX) < 0.05f) mouseX = 0f;
             if (Mathf.Abs(mouseY) < 0.05f) mouseY = 0f;
 
-            // Each axis unit turns the camera by 2 degrees. Roll is forced to 0 so the horizon
-            // stays level.
+            // Each axis unit turns the camera by 2 degrees. Pitch is read in [-180, 180) and kept
+            // within 89 degrees of level, so the view never tips over past straight up or down.
+            // Roll is forced to 0 so the horizon stays level.
             Vector3 currentEuler = CameraRotation.eulerAngles;
+            if (currentEuler.x > 180f) currentEuler.x -= 360f;
             
             if (InvertMouseY.Value)
             {
@@ -240,6 +242,7 @@ namespace MyValheimBuildCamera
             {
                 currentEuler.x -= mouseY * 2.0f;
             }
+            currentEuler.x = Mathf.Clamp(currentEuler.x, -89f, 89f);
             
             currentEuler.y += mouseX * 2.0f;
             currentEuler.z = 0f;

@@ -77,6 +77,7 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Abs(float f) => Math.Abs(f);
+        public static float Clamp(float value, float min, float max) => Math.Clamp(value, min, max);
     }
 
     public static class Time

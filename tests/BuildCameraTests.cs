@@ -62,6 +62,8 @@ public class BuildCameraTests : IDisposable
     [Fact]
     public void HotkeyTogglesWithBuildingToolInHand()
     {
+        Assert.Contains("build camera off", host.Frame("chat B"));
+        host.Frame("");
         Assert.Contains("build camera on at (0.00, 1.60, 0.00) facing (0.00, 0.00, 0.00)", host.Frame("B"));
         Assert.Contains("[HUD Center] Build Camera: Enabled", hud.ToString());
         host.Frame("W mouse=10,0");
