@@ -82,11 +82,11 @@ namespace MyValheimBuildCamera
             bool isHoldingHammerOrHoe = false;
             if (heldItem != null)
             {
-                bool isHammerType = heldItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool;
+                bool isToolType = heldItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool;
                 // Hoe is matched by prefab name; every other Tool-type item counts through its
                 // item type.
                 bool isHoeItem = heldItem.m_dropPrefab != null && heldItem.m_dropPrefab.name == "Hoe";
-                isHoldingHammerOrHoe = isHammerType || isHoeItem;
+                isHoldingHammerOrHoe = isToolType || isHoeItem;
             }
 
             // Auto-disable if camera is flying but player equips a regular sword or shield
