@@ -159,14 +159,14 @@ namespace MyValheimBuildCamera
                 return;
             }
 
-            // 1. RE-ANCHOR EYE POINT
+            // Put the eye back at its saved local position
             if (EyePositionSaved && Player.m_localPlayer.m_eye != null)
             {
                 Player.m_localPlayer.m_eye.transform.localPosition = OriginalEyePosition;
                 EyePositionSaved = false;
             }
 
-            // 2. MOVE THE GAME CAMERA BACK TO THE PLAYER'S EYE
+            // Move the game camera back to the player's eye
             GameCamera gameCam = GameCamera.instance;
             if (gameCam != null)
             {
