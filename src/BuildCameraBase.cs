@@ -2,7 +2,6 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using System.Reflection;
-using System.Linq;
 using BepInEx.Configuration;
 
 namespace MyValheimBuildCamera
